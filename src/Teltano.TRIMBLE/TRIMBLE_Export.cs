@@ -104,7 +104,7 @@ namespace Teltano.TRIMBLE
             }
             if (_outputFormat == TrimbleFormat.AgGPS || _outputFormat == TrimbleFormat.Both)//Onde salvar arquivos
             {
-                basePath = Path.Combine(_outputPath, "AgGPS\\Data");
+                basePath = Path.Combine(_outputPath, "AgGPS", "Data");
                 Directory.CreateDirectory(basePath);
             }
 
@@ -1183,6 +1183,7 @@ namespace Teltano.TRIMBLE
             FeatureSet point_shpFlag = null;
             try
             {
+                DeleteLandmarksFromGivenField(field, LandmarkType.Marker);//Delete previous Flags
                 #region Criar Features do Flag
                 #region Criar Features e Shapefile
 
