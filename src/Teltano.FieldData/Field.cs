@@ -91,12 +91,12 @@ namespace Teltano.FieldData
                     ClientName = g.First().ClientName,
                     FarmName = g.First().FarmName,
                     FieldName = g.First().FieldName,
-                    Boundaries = g.SelectMany(x => x.Boundaries).ToList(),
-                    Headlands = g.SelectMany(x => x.Headlands).ToList(),
-                    ABLines = g.SelectMany(x => x.ABLines).ToList(),
-                    ABCurves = g.SelectMany(x => x.ABCurves).ToList(),
-                    Adaptives = g.SelectMany(x => x.Adaptives).ToList(),
-                    Flags = g.SelectMany(x => x.Flags).ToList()
+                    Boundaries = g.SelectMany(x => x.Boundaries ?? new List<Boundary>()).ToList(),
+                    Headlands = g.SelectMany(x => x.Headlands ?? new List<Headland>()).ToList(),
+                    ABLines = g.SelectMany(x => x.ABLines ?? new List<ABLine>()).ToList(),
+                    ABCurves = g.SelectMany(x => x.ABCurves ?? new List<ABCurve>()).ToList(),
+                    Adaptives = g.SelectMany(x => x.Adaptives ?? new List<AdaptiveCurve>()).ToList(),
+                    Flags = g.SelectMany(x => x.Flags ?? new List<Flag>()).ToList()
                 })
                 .ToList();
         }
@@ -105,7 +105,7 @@ namespace Teltano.FieldData
         public static List<Field> SplitGroupsIntoUniqueFields(this List<Field> fields)
         {
             return fields
-                .SelectMany(f => f.Adaptives.Count == 0 ? new[] { f } : f.Adaptives.GroupBy(x => x.Group).Select(g => new Field
+                .SelectMany(f => (f.Adaptives?.Count ?? 0) == 0 ? new[] { f } : f.Adaptives.GroupBy(x => x.Group).Select(g => new Field
                 {
                     ClientName = f.ClientName,
                     FarmName = f.FarmName,

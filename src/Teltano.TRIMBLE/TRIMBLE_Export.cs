@@ -146,13 +146,13 @@ namespace Teltano.TRIMBLE
                 List<FieldData.Headland> LHIn = new List<FieldData.Headland>();
 
                 LBEx = field.Boundaries?.Where(x => x.Type == FieldData.Boundary.BoundaryType.External).ToList();
-                if (LBEx.Count > 0)
+                if (LBEx?.Count > 0)
                 {
                     hasEB = true;
                     LHEx = field.Headlands?.Where(x => x.Type == FieldData.Boundary.BoundaryType.External).ToList();
                 }
                 LBIn = field.Boundaries?.Where(x => x.Type == FieldData.Boundary.BoundaryType.Internal).ToList();
-                if (LBIn.Count > 0)
+                if (LBIn?.Count > 0)
                 {
                     hasIB = true;
                     LHIn = field.Headlands?.Where(x => x.Type == FieldData.Boundary.BoundaryType.Internal).ToList();

@@ -167,18 +167,21 @@ namespace Teltano.TRIMBLE.Tests
             var first = new Field { ClientName = "Client", FarmName = "Farm", FieldName = "Field" };
             first.ABCurves.Add(new ABCurve { Points = metreApart });
             first.Adaptives.Add(new AdaptiveCurve { Group = "00", Points = metreApart });
-            var repeated = new Field { ClientName = "CLIENT", FarmName = "farm", FieldName = "Field" };
+            var repeated = new Field { ClientName = "CLIENT", FarmName = "farm", FieldName = "Field", Boundaries = null };
             repeated.Flags.Add(new Flag { Point = metreApart[0] });
+            var noBoundaries = new Field { ClientName = "Client", FarmName = "Farm", FieldName = "Open", Boundaries = null };
+            noBoundaries.Flags.Add(new Flag { Point = metreApart[0] });
             var unnamed = new Field { ClientName = "", FarmName = "Farm", FieldName = "Other" };
             unnamed.Flags.Add(new Flag { Point = metreApart[0] });
 
-            Assert.True(Exporter(_output).Export_Trimble(new List<Field> { unnamed, first, repeated }, TRIMBLE_EXPORT.TrimbleFormat.AgGPS, true));
+            Assert.True(Exporter(_output).Export_Trimble(new List<Field> { unnamed, first, repeated, noBoundaries }, TRIMBLE_EXPORT.TrimbleFormat.AgGPS, true));
 
             var farm = Path.Combine(_output, "AgGPS", "Data", "Client", "Farm");
-            Assert.Equal(new[] { "Field" }, Directory.GetDirectories(farm).Select(Path.GetFileName));
+            Assert.Equal(new[] { "Field", "Open" }, Directory.GetDirectories(farm).Select(Path.GetFileName).Order());
             Assert.Equal(5, Read(farm, "Field", "Swaths.shp").Single().Geometry.NumPoints);//0, 15, 30 and 45 m, and the last point
             Assert.Equal(5, Read(farm, "Field", "LineFeature.shp").Single().Geometry.NumPoints);
             Assert.Single(Read(farm, "Field", "PointFeature.shp"));
+            Assert.Single(Read(farm, "Open", "PointFeature.shp"));
             Assert.Single(Directory.GetDirectories(Path.Combine(_output, "AgGPS", "Data")));
         }
     }

@@ -29,12 +29,12 @@ namespace Teltano.TRIMBLE.Tests
             field.Adaptives.Add(new AdaptiveCurve { Group = "00" });
             field.Adaptives.Add(new AdaptiveCurve { Group = "02" });
             field.Adaptives.Add(new AdaptiveCurve { Group = "02" });
-            var withoutCurves = new Field { FieldName = "Plain" };
+            var withoutCurves = new Field { FieldName = "Plain", Adaptives = null };
 
             var split = new List<Field> { field, withoutCurves }.SplitGroupsIntoUniqueFields();
 
             Assert.Equal(new[] { "Field", "Field_02", "Plain" }, split.Select(f => f.FieldName));
-            Assert.Equal(new[] { 1, 2, 0 }, split.Select(f => f.Adaptives.Count));
+            Assert.Equal(new int?[] { 1, 2, null }, split.Select(f => f.Adaptives?.Count));
             Assert.Same(field.Boundaries[0], split[1].Boundaries.Single());
             Assert.Same(withoutCurves, split[2]);
         }
