@@ -908,7 +908,7 @@ namespace Teltano.TRIMBLE
 
                     if (_outputFormat == TrimbleFormat.AgGPS || _outputFormat == TrimbleFormat.Both)//Onde salvar arquivos
                     {
-                        var extBnd = share_extBound.AddFeature(new DotSpatial.Topology.Polygon((bExt.Points.ToCoordinate())));
+                        var extBnd = share_extBound.AddFeature(new DotSpatial.Topology.Polygon(bExt.Points.ToCoordinate()));
                         extBnd.DataRow["Id"] = id_Lim_Ext;
                         extBnd.DataRow["Name"] = bndName;
                         extBnd.DataRow["Area"] = totArea;
@@ -944,11 +944,11 @@ namespace Teltano.TRIMBLE
                 bextid = 0;
                 for (int j = 0, l = LHeadExt?.Count ?? 0; j < l; j++)
                 {
-                    var bExt = LHeadExt[j];
-                    if (double.IsNaN(_ptoRef.X)) { _ptoRef = bExt.Points[0].ToCoordinate(); }
+                    var hExt = LHeadExt[j];
+                    if (double.IsNaN(_ptoRef.X)) { _ptoRef = hExt.Points[0].ToCoordinate(); }
                     bextid++;
                     string bndName = "EXT. HEADLAND " + bextid.ToString();
-                    string PerimName = bExt.Name;
+                    string PerimName = hExt.Name;
                     if (!string.IsNullOrEmpty(PerimName)) { bndName = PerimName; }
                     double totArea = 0;
 
@@ -956,7 +956,7 @@ namespace Teltano.TRIMBLE
 
                     if (_outputFormat == TrimbleFormat.AgGPS || _outputFormat == TrimbleFormat.Both)//Onde salvar arquivos
                     {
-                        var extBnd = share_extBound.AddFeature(new DotSpatial.Topology.Polygon((bExt.Points.ToCoordinate())));
+                        var extBnd = share_extBound.AddFeature(new DotSpatial.Topology.Polygon(hExt.Points.ToCoordinate()));
                         extBnd.DataRow["Id"] = id_Lim_Ext;
                         extBnd.DataRow["Name"] = bndName;
                         extBnd.DataRow["Area"] = totArea;
@@ -967,7 +967,7 @@ namespace Teltano.TRIMBLE
                     if (_outputFormat == TrimbleFormat.AgData || _outputFormat == TrimbleFormat.Both)//Salva AgData
                     {
                         List<Point> l_AgriPt = new List<Point>();
-                        foreach (var pt in bExt.Points)
+                        foreach (var pt in hExt.Points)
                         {
                             l_AgriPt.Add(new Point(pt.X, pt.Y));
                         }
@@ -992,11 +992,11 @@ namespace Teltano.TRIMBLE
                 bextid = 0;
                 for (int j = 0, l = LHeadInt?.Count ?? 0; j < l; j++)
                 {
-                    var bExt = LHeadInt[j];
-                    if (double.IsNaN(_ptoRef.X)) { _ptoRef = bExt.Points[0].ToCoordinate(); }
+                    var hInt = LHeadInt[j];
+                    if (double.IsNaN(_ptoRef.X)) { _ptoRef = hInt.Points[0].ToCoordinate(); }
                     bextid++;
                     string bndName = "INT. HEADLAND " + bextid.ToString();
-                    string PerimName = bExt.Name;
+                    string PerimName = hInt.Name;
                     if (!string.IsNullOrEmpty(PerimName)) { bndName = PerimName; }
                     double totArea = 0;
 
@@ -1004,7 +1004,7 @@ namespace Teltano.TRIMBLE
 
                     if (_outputFormat == TrimbleFormat.AgGPS || _outputFormat == TrimbleFormat.Both)//Onde salvar arquivos
                     {
-                        var extBnd = share_extBound.AddFeature(new DotSpatial.Topology.Polygon((bExt.Points.ToCoordinate())));
+                        var extBnd = share_extBound.AddFeature(new DotSpatial.Topology.Polygon(hInt.Points.ToCoordinate()));
                         extBnd.DataRow["Id"] = id_Lim_Ext;
                         extBnd.DataRow["Name"] = bndName;
                         extBnd.DataRow["Area"] = totArea;
@@ -1015,7 +1015,7 @@ namespace Teltano.TRIMBLE
                     if (_outputFormat == TrimbleFormat.AgData || _outputFormat == TrimbleFormat.Both)//Salva AgData
                     {
                         List<Point> l_AgriPt = new List<Point>();
-                        foreach (var pt in bExt.Points)
+                        foreach (var pt in hInt.Points)
                         {
                             l_AgriPt.Add(new Point(pt.X, pt.Y));
                         }
@@ -1128,18 +1128,18 @@ namespace Teltano.TRIMBLE
 
                     if (_outputFormat == TrimbleFormat.AgData || _outputFormat == TrimbleFormat.Both)//Salva AgData
                     {
-                        var agriline = new Polygon();
-                        var agrilin2 = new Line();
+                        var agripg = new Polygon();
+                        var agriline = new Line();
                         foreach (var pt in bInt.Points)
                         {
-                            agrilin2.Add(new Point(pt.X, pt.Y));
+                            agriline.Add(new Point(pt.X, pt.Y));
                         }
-                        agriline.Add(agrilin2);
+                        agripg.Add(agriline);
 
                         var obsrt = new Landmark(obsName + bndId.ToString());
                         obsrt.SetDefaultValues();
                         obsrt.Name = obsName;
-                        obsrt.Geometry = agriline;
+                        obsrt.Geometry = agripg;
                         if (bInt.Passable)
                         {
                             obsrt.Type = LandmarkType.IrregularAreaPassable;
@@ -1267,21 +1267,21 @@ namespace Teltano.TRIMBLE
 
         private void DeleteLandmarksFromGivenField(Field field, LandmarkType type)
         {
-            foreach (Landmark update in field.Landmarks)
+            foreach (Landmark landmark in field.Landmarks)
             {
-                if (update.Type == type)
+                if (landmark.Type == type)
                 {
-                    update.IsDeleted = true;
+                    landmark.IsDeleted = true;
                 }
             }
         }
 
         private void DeleteABsFromGivenField(Field field, Type type)
         {
-            foreach (PatternGroup update in field.GuidanceGroups)
+            foreach (PatternGroup patternGroup in field.GuidanceGroups)
             {
                 bool hasAB = false;
-                foreach (var pattern in update.Patterns)
+                foreach (var pattern in patternGroup.Patterns)
                 {
                     if (pattern.GetType() == type)
                     {
@@ -1291,7 +1291,7 @@ namespace Teltano.TRIMBLE
                 }
                 if (hasAB)
                 {
-                    update.IsDeleted = true;
+                    patternGroup.IsDeleted = true;
                 }
             }
         }
