@@ -140,18 +140,16 @@ namespace Teltano.TRIMBLE
                 if (field.ABLines?.Count > 0) { hasAB = true; }
                 if (field.ABCurves?.Count > 0) { hasAC = true; }
                 if (field.Flags?.Count > 0) { hasFlag = true; }
-                List<FieldData.Boundary> LBEx = new List<FieldData.Boundary>();
-                List<FieldData.Boundary> LBIn = new List<FieldData.Boundary>();
                 List<FieldData.Headland> LHEx = new List<FieldData.Headland>();
                 List<FieldData.Headland> LHIn = new List<FieldData.Headland>();
 
-                LBEx = field.Boundaries?.Where(x => x.Type == FieldData.Boundary.BoundaryType.External).ToList();
+                List<FieldData.Boundary> LBEx = field.Boundaries?.Where(x => x.Type == FieldData.Boundary.BoundaryType.External).ToList();
                 if (LBEx?.Count > 0)
                 {
                     hasEB = true;
                     LHEx = field.Headlands?.Where(x => x.Type == FieldData.Boundary.BoundaryType.External).ToList();
                 }
-                LBIn = field.Boundaries?.Where(x => x.Type == FieldData.Boundary.BoundaryType.Internal).ToList();
+                List<FieldData.Boundary> LBIn = field.Boundaries?.Where(x => x.Type == FieldData.Boundary.BoundaryType.Internal).ToList();
                 if (LBIn?.Count > 0)
                 {
                     hasIB = true;
@@ -451,7 +449,6 @@ namespace Teltano.TRIMBLE
                         if (double.IsNaN(_ptoRef.X)) { _ptoRef = adCurve.Points[0].ToCoordinate(); }
                         if (useNewVersionName) { commonName = defaultCurveName; }
 
-                        string linhaName = commonName;
                         double totallen = adCurve.Length;
                         if (adCurve.Length == 0) { totallen = adCurve.Points.Length(); }
                         List<FieldData.Point> points = null;
@@ -469,7 +466,7 @@ namespace Teltano.TRIMBLE
                         {
                             var outLine = outputs.AddFeature(new LineString(points.ToCoordinate()));
                             outLine.DataRow["Id"] = Linhaatual;
-                            outLine.DataRow["Name"] = linhaName;
+                            outLine.DataRow["Name"] = commonName;
                             outLine.DataRow["Length"] = totallen;
                             outLine.DataRow["Dist1"] = 0;
                             outLine.DataRow["Dist2"] = 0;
@@ -485,7 +482,7 @@ namespace Teltano.TRIMBLE
                                 
                             var trail = new Landmark("Multi" + curvId.ToString());
                             trail.SetDefaultValues();
-                            trail.Name = linhaName;
+                            trail.Name = commonName;
                             trail.Geometry = trimbleLine;
                             trail.Type = LandmarkType.TrailRecording;
                             trail.UpdatedUTC = DateTime.UtcNow;
@@ -578,8 +575,6 @@ namespace Teltano.TRIMBLE
                         
                         if (double.IsNaN(_ptoRef.X)) { _ptoRef = adCurve.Points[0].ToCoordinate(); }
                         
-                        string linhaName = commonName;
-                        
                         double totallen = adCurve.Length;
                         if (adCurve.Length == 0) { totallen = adCurve.Points.Length(); }
 
@@ -598,7 +593,7 @@ namespace Teltano.TRIMBLE
                         {
                             var outLine = outputs.AddFeature(new LineString(points.ToCoordinate()));
                             outLine.DataRow["Id"] = Linhaatual;
-                            outLine.DataRow["Name"] = linhaName;
+                            outLine.DataRow["Name"] = commonName;
                             outLine.DataRow["Length"] = totallen;
                             outLine.DataRow["Dist1"] = 0;
                             outLine.DataRow["Dist2"] = 0;
@@ -614,7 +609,7 @@ namespace Teltano.TRIMBLE
                                 
                             var trail = new Landmark("Multi" + curvId.ToString());
                             trail.SetDefaultValues();
-                            trail.Name = linhaName;
+                            trail.Name = commonName;
                             trail.Geometry = trimbleLine;
                             trail.Type = LandmarkType.TrailRecording;
                             trail.UpdatedUTC = DateTime.UtcNow;
@@ -652,8 +647,7 @@ namespace Teltano.TRIMBLE
         {
             int abId = 0;
             #region Criar e salvar AB Points
-            IFeatureSet outputs_AB = null;
-            outputs_AB = new FeatureSet(FeatureType.Line);
+            IFeatureSet outputs_AB = new FeatureSet(FeatureType.Line);
 
             //DataTables para salvar como shapefile
             if (_outputFormat == TrimbleFormat.AgGPS || _outputFormat == TrimbleFormat.Both)//Onde salvar arquivos
@@ -677,7 +671,6 @@ namespace Teltano.TRIMBLE
                     DeleteABsFromGivenField(field, typeof(Trimble.Ag.FarmModel.Guidance.Curve));//Delete previous ABCurves
 
                     #region Declarações
-                    int curvId = 0;
                     LCurvesNames = new List<string>();
 
                     #endregion Declarações
@@ -689,7 +682,6 @@ namespace Teltano.TRIMBLE
                         
                         if (double.IsNaN(_ptoRef.X)) { _ptoRef = abCurve.Points[0].ToCoordinate(); }
                         
-                        curvId++;
                         string abName = abCurve.Name;
                         if (string.IsNullOrEmpty(abName)) { abName = "AB Curve"; }
 
@@ -704,7 +696,6 @@ namespace Teltano.TRIMBLE
                             LCurvesNames.Add(abName);
                         }
 
-                        string ablineName = abName;
                         double totallen = abCurve.Length;
                         if (abCurve.Length == 0) { totallen = abCurve.Points.Length(); }
 
@@ -724,7 +715,7 @@ namespace Teltano.TRIMBLE
                         {
                             var outLine = outputs_AB.AddFeature(new LineString(points.ToCoordinate()));
                             outLine.DataRow["Id"] = _id_CAB;
-                            outLine.DataRow["Name"] = ablineName;
+                            outLine.DataRow["Name"] = abName;
                             outLine.DataRow["Length"] = totallen;
                             outLine.DataRow["Dist1"] = 0;
                             outLine.DataRow["Dist2"] = 0;
@@ -734,7 +725,7 @@ namespace Teltano.TRIMBLE
                         {
                             var curve = new Curve("AB" + abId.ToString());
                             curve.SetDefaultValues();
-                            curve.Name = ablineName;
+                            curve.Name = abName;
                             curve.UpdatedUTC = DateTime.UtcNow;
                             foreach (var pt in points)
                             {
@@ -742,7 +733,7 @@ namespace Teltano.TRIMBLE
                             }
                             
                             var patternGroup = new PatternGroup("AB" + abId.ToString(), null);
-                            patternGroup.Name = ablineName;
+                            patternGroup.Name = abName;
                             patternGroup.Patterns.Add(curve);
                             patternGroup.UpdatedUTC = DateTime.UtcNow;
                             field.GuidanceGroups.Add(patternGroup);
@@ -768,7 +759,6 @@ namespace Teltano.TRIMBLE
                     DeleteABsFromGivenField(field, typeof(Trimble.Ag.FarmModel.Guidance.ABLine));//Delete previous ABLines
 
                     #region Declarações
-                    int curvId = 0;
                     LCurvesNames = new List<string>();
 
                     #endregion Declarações
@@ -779,7 +769,6 @@ namespace Teltano.TRIMBLE
 
                         if (double.IsNaN(_ptoRef.X)) { _ptoRef = abLine.A.ToCoordinate(); }
                         
-                        curvId++;
                         string abName = abLine.Name;
                         if (string.IsNullOrEmpty(abName)) { abName = "AB Line"; }
 
@@ -794,7 +783,6 @@ namespace Teltano.TRIMBLE
                             LCurvesNames.Add(abName);
                         }
 
-                        string ablineName = abName;
                         double totallen = abLine.Length;
                         if (abLine.Length == 0) { totallen = PointExtension.Distance(abLine.A, abLine.B); }
                         
@@ -804,7 +792,7 @@ namespace Teltano.TRIMBLE
                         {
                             var outLine = outputs_AB.AddFeature(new LineString(new List<FieldData.Point>() { abLine.A, abLine.B }.ToCoordinate()));
                             outLine.DataRow["Id"] = _id_LAB;
-                            outLine.DataRow["Name"] = ablineName;
+                            outLine.DataRow["Name"] = abName;
                             outLine.DataRow["Length"] = totallen;
                             outLine.DataRow["Dist1"] = 0;
                             outLine.DataRow["Dist2"] = 0;
@@ -814,15 +802,13 @@ namespace Teltano.TRIMBLE
                         {
                             var ab = new Trimble.Ag.FarmModel.Guidance.ABLine("AB" + abId.ToString());
                             ab.SetDefaultValues();
-                            ab.Name = ablineName;
+                            ab.Name = abName;
                             ab.UpdatedUTC = DateTime.UtcNow;
-                            var a = abLine.A;
-                            var b = abLine.B;
-                            ab.A = new Point(a.X, a.Y);
-                            ab.B = new Point(b.X, b.Y);
+                            ab.A = new Point(abLine.A.X, abLine.A.Y);
+                            ab.B = new Point(abLine.B.X, abLine.B.Y);
                             
                             var patternGroup = new PatternGroup("AB" + abId.ToString(), null);
-                            patternGroup.Name = ablineName;
+                            patternGroup.Name = abName;
                             patternGroup.Patterns.Add(ab);
                             patternGroup.UpdatedUTC = DateTime.UtcNow;
                             field.GuidanceGroups.Add(patternGroup);
@@ -861,10 +847,6 @@ namespace Teltano.TRIMBLE
             FeatureSet share_extBound = null;
             try
             {
-                #region Atributos da Borda Externa
-                int id_Lim_Ext = this._id_Lim_Ext;
-                #endregion Atributos da Borda Externa
-
                 #region Deleta VALUES anteriores
                 DeleteLandmarksFromGivenField(field, LandmarkType.Boundary);//Delete previous Boundaries
                 field.Boundary?.Clear();
@@ -909,7 +891,7 @@ namespace Teltano.TRIMBLE
                     if (_outputFormat == TrimbleFormat.AgGPS || _outputFormat == TrimbleFormat.Both)//Onde salvar arquivos
                     {
                         var extBnd = share_extBound.AddFeature(new DotSpatial.Topology.Polygon(bExt.Points.ToCoordinate()));
-                        extBnd.DataRow["Id"] = id_Lim_Ext;
+                        extBnd.DataRow["Id"] = _id_Lim_Ext;
                         extBnd.DataRow["Name"] = bndName;
                         extBnd.DataRow["Area"] = totArea;
                         extBnd.DataRow["Dist1"] = 0;
@@ -957,7 +939,7 @@ namespace Teltano.TRIMBLE
                     if (_outputFormat == TrimbleFormat.AgGPS || _outputFormat == TrimbleFormat.Both)//Onde salvar arquivos
                     {
                         var extBnd = share_extBound.AddFeature(new DotSpatial.Topology.Polygon(hExt.Points.ToCoordinate()));
-                        extBnd.DataRow["Id"] = id_Lim_Ext;
+                        extBnd.DataRow["Id"] = _id_Lim_Ext;
                         extBnd.DataRow["Name"] = bndName;
                         extBnd.DataRow["Area"] = totArea;
                         extBnd.DataRow["Dist1"] = 0;
@@ -1005,7 +987,7 @@ namespace Teltano.TRIMBLE
                     if (_outputFormat == TrimbleFormat.AgGPS || _outputFormat == TrimbleFormat.Both)//Onde salvar arquivos
                     {
                         var extBnd = share_extBound.AddFeature(new DotSpatial.Topology.Polygon(hInt.Points.ToCoordinate()));
-                        extBnd.DataRow["Id"] = id_Lim_Ext;
+                        extBnd.DataRow["Id"] = _id_Lim_Ext;
                         extBnd.DataRow["Name"] = bndName;
                         extBnd.DataRow["Area"] = totArea;
                         extBnd.DataRow["Dist1"] = 0;
